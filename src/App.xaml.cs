@@ -80,12 +80,12 @@ namespace JalvaLix
 
             // Une fois par jour seulement : un rappel qui revient à chaque démarrage
             // finit par être un énervement, pas un service.
-            if (statutLicence.Status == LicenseStatus.Essai && !RappelDejaAfficheAujourdHui())
+            if (statutLicence.Status == LicenseStatus.Trial && !RappelDejaAfficheAujourdHui())
             {
                 // The stamp is written before the dialog is shown, so a crash or forced close
                 // during the reminder still counts as today's reminder.
                 MarquerRappelAffiche();
-                new SubscribeWindow(SubscribePromptMode.TrialReminder,
+                new SubscribeWindow(SubscribePromptMode.Trial,
                                     statutLicence.DaysRemaining, Licence).ShowDialog();
             }
 

@@ -136,3 +136,10 @@ public partial class SubscribeWindow : Window
         base.OnClosing(e);
     }
 }
+
+/// <summary>Mode de la fenêtre d'abonnement : rappel pendant l'essai, ou essai terminé.</summary>
+public enum SubscribePromptMode
+{
+    Trial,
+    Expired
+}

@@ -25,7 +25,8 @@ public class AppUpdateInfo
 /// </summary>
 public static class AppUpdateChecker
 {
-    private const string VersionUrl =
+    /// <summary>JALVALIX_UPDATE_URL, si elle est définie, remplace l'adresse du serveur.</summary>
+    private static string VersionUrl => Environment.GetEnvironmentVariable("JALVALIX_UPDATE_URL") ??
         "https://vendor.example/optimizer/api/version.php";
 
     /// <summary>
