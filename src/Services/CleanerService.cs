@@ -32,6 +32,14 @@ public static class CleanerService
         ];
     }
 
+    /// <summary>Parcours récursif, fichiers cachés compris, qui saute les sous-dossiers illisibles au lieu d'échouer.</summary>
+    private static readonly EnumerationOptions Recursif = new()
+    {
+        RecurseSubdirectories = true,
+        IgnoreInaccessible = true,
+        AttributesToSkip = 0,
+    };
+
     private static string DossierCacheWindowsUpdate =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
                      "SoftwareDistribution", "Download");
@@ -87,19 +95,25 @@ public static class CleanerService
         // stay locked and every one of them ends up counted as ignored.
         await PowerShellRunner.Executer("net", "stop wuauserv", 60);
 
-        var resultat = await Task.Run(() =>
+        ResultatNettoyage resultat;
+        try
         {
-            long libere = 0;
-            int supprimes = 0;
-            int ignores = 0;
-            NettoyerDossier(DossierCacheWindowsUpdate, ref libere, ref supprimes, ref ignores);
-            return new ResultatNettoyage(libere, supprimes, ignores);
-        });
-
-        // The restart is requested whatever the cleanup result was, so the service is not left
-        // stopped after a normal run.
-        await PowerShellRunner.Executer("net", "start wuauserv", 60);
-        Logger.Info("Service Windows Update redémarré.");
+            resultat = await Task.Run(() =>
+            {
+                long libere = 0;
+                int supprimes = 0;
+                int ignores = 0;
+                NettoyerDossier(DossierCacheWindowsUpdate, ref libere, ref supprimes, ref ignores);
+                return new ResultatNettoyage(libere, supprimes, ignores);
+            });
+        }
+        finally
+        {
+            // The restart is requested whatever the cleanup result was, even when it failed, so
+            // the service is never left stopped.
+            await PowerShellRunner.Executer("net", "start wuauserv", 60);
+            Logger.Info("Service Windows Update redémarré.");
+        }
 
         BackupManager.Enregistrer(new OptimizationRecord
         {
@@ -195,7 +209,7 @@ public static class CleanerService
         {
             if (!Directory.Exists(chemin)) return 0;
             long total = 0;
-            foreach (var fichier in Directory.EnumerateFiles(chemin, "*", SearchOption.AllDirectories))
+            foreach (var fichier in Directory.EnumerateFiles(chemin, "*", Recursif))
             {
                 // A file whose length cannot be read adds 0 instead of aborting the whole
                 // measurement.
@@ -205,8 +219,8 @@ public static class CleanerService
         }
         catch
         {
-            // Any enumeration failure, such as a denied subfolder, reports the whole folder as 0.
-            // The measured size can therefore be lower than the real one.
+            // A denied subfolder is skipped; any other enumeration failure reports the whole folder
+            // as 0, so the measured size can then be lower than the real one.
             return 0;
         }
     }
@@ -221,7 +235,7 @@ public static class CleanerService
 
         // Only the contents are removed. The root folder itself is never deleted, so TEMP and the
         // cache folders always remain.
-        foreach (var fichier in Directory.EnumerateFiles(chemin, "*", SearchOption.AllDirectories))
+        foreach (var fichier in Directory.EnumerateFiles(chemin, "*", Recursif))
         {
             try
             {
@@ -241,7 +255,7 @@ public static class CleanerService
         }
 
         // Supprime aussi les sous-dossiers devenus vides — ignore ceux qui ne le sont pas.
-        foreach (var sousDossier in Directory.EnumerateDirectories(chemin, "*", SearchOption.AllDirectories)
+        foreach (var sousDossier in Directory.EnumerateDirectories(chemin, "*", Recursif)
                                              .OrderByDescending(d => d.Length))
         {
             // A non-recursive delete only succeeds on an empty folder. Any folder still holding a

@@ -179,7 +179,8 @@ public static class SystemScanner
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_Service WHERE State = 'Running'");
-            r.ServicesActifs = searcher.Get().Count;
+            using var services = searcher.Get();
+            r.ServicesActifs = services.Count;
         }
         catch (Exception ex)
         {
@@ -238,7 +239,7 @@ public static class SystemScanner
             score -= 20;
             detections.Add($"Mémoire vive très limitée ({r.RamTotaleGo} Go) : Windows moderne a besoin de 8 Go minimum pour être fluide.");
         }
-        else if (r.RamTotaleGo < 7.5)
+        else if (r.RamTotaleGo > 0 && r.RamTotaleGo < 7.5)
         {
             score -= 10;
             detections.Add($"Mémoire vive limitée ({r.RamTotaleGo} Go) : 8 Go ou plus sont recommandés.");
