@@ -80,7 +80,8 @@ public static class HardwareMonitorService
     private static List<ManagementBaseObject> RequeteWmi(string espace, string requete)
     {
         using var recherche = new ManagementObjectSearcher(espace, requete);
-        return recherche.Get().Cast<ManagementBaseObject>().ToList();
+        using var resultats = recherche.Get();
+        return resultats.Cast<ManagementBaseObject>().ToList();
     }
 
     private static T? Mesurer<T>(Func<T> lecture)
