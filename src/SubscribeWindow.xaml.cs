@@ -77,7 +77,7 @@ public partial class SubscribeWindow : Window
 
     private async void OnActiverCle(object sender, RoutedEventArgs e)
     {
-        TexteErreurActivation.Visibility = System.Windows.Visibility.Collapsed;
+        TexteErreurActivation.Visibility = Visibility.Collapsed;
         var resultat = await _licence.ActivateAsync(ChampCle.Text);
         if (resultat.Success)
         {
@@ -95,7 +95,7 @@ public partial class SubscribeWindow : Window
         {
             // Falls back to a generic message when the activation result has no error text.
             TexteErreurActivation.Text = resultat.Error ?? "Activation impossible.";
-            TexteErreurActivation.Visibility = System.Windows.Visibility.Visible;
+            TexteErreurActivation.Visibility = Visibility.Visible;
         }
     }
 

@@ -32,7 +32,7 @@ public static class BenchmarkService
         // Input is filled once and reused for every burst, so all bursts hash the same data.
         Random.Shared.NextBytes(entree);
 
-        var sursauts = new System.Collections.Generic.List<double>(NombreDeSursauts);
+        var sursauts = new List<double>(NombreDeSursauts);
 
         for (int i = 0; i < NombreDeSursauts; i++)
         {

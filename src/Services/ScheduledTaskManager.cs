@@ -58,9 +58,9 @@ public static class ScheduledTaskManager
                     var enabled = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "Enabled");
                     // A task whose XML has no Enabled element is counted as enabled, since a
                     // scheduled task defaults to enabled when the setting is absent.
-                    entree.EstActivee = enabled == null || enabled.Value.Equals("true", System.StringComparison.OrdinalIgnoreCase);
+                    entree.EstActivee = enabled == null || enabled.Value.Equals("true", StringComparison.OrdinalIgnoreCase);
                 }
-                catch (System.Exception ex) { Logger.Avertissement($"XML de tâche illisible ({entree.Chemin}) : {ex.Message}"); }
+                catch (Exception ex) { Logger.Avertissement($"XML de tâche illisible ({entree.Chemin}) : {ex.Message}"); }
             }
         }
         return resultat;
